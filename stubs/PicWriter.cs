@@ -12,9 +12,10 @@ public class PicWriter : PtyDevice
 {
 	public readonly string Chip;
 
-	// PIC16: メモリ（ワードアドレス）、カレントアドレス、書き込みラッチ
+	// PIC16: メモリ（ワードアドレス）、カレントアドレス、書き込みラッチ、プログラミングモード
 	public readonly uint[] Pic16 = new uint[0x4000];
 	uint address;
+	bool icsp;
 	uint[] latch16 = new uint[4];
 
 	// PIC24: メモリ（アドレス、無いところは消去状態）、W0-W15、ファイルレジスタ、書き込みラッチ
@@ -46,6 +47,7 @@ public class PicWriter : PtyDevice
 		switch (command) {
 		case 0x01:	// ICSPに入る
 			address = 0;
+			icsp = true;
 			break;
 		case 0x02:	// コンフィギュレーション
 			address = 0x2000;
@@ -53,8 +55,8 @@ public class PicWriter : PtyDevice
 		case 0x03:	// ラッチに積む
 			latch16[address & 3] = (uint)(ReadByte() << 8 | ReadByte());
 			break;
-		case 0x04:	// 読む
-			uint word = Chip == "PIC16F88" ? Pic16[address] : 0xFFFF;
+		case 0x04:	// 読む（プログラミングモードでなければチップは応えない）
+			uint word = Chip == "PIC16F88" && icsp ? Pic16[address] : 0xFFFF;
 			Write((byte)(word >> 8), (byte)word);
 			return;
 		case 0x05:
@@ -91,8 +93,10 @@ public class PicWriter : PtyDevice
 			w[6] += 4;
 			Write((byte)(a >> 8), (byte)a, (byte)(b >> 16), (byte)(a >> 16), (byte)(b >> 8), (byte)b);
 			return;
+		case 0x31:	// ICSPを出る
+			icsp = false;
+			break;
 		case 0x30:
-		case 0x31:
 		case 0xAA:
 			break;
 		default:

@@ -25,12 +25,17 @@ public class Form1Tests
 		return (T)typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 	}
 
+	static void Click(Form1 form, string button)
+	{
+		typeof(Form1).GetMethod(button + "_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+	}
+
 	// ポートとファイルを選んでスタートを押し、メッセージを返す
 	static string Start(Form1 form, string file)
 	{
 		Get<ComboBox>(form, "comboBox1").SelectedItem = Port;
 		Get<TextBox>(form, "filename").Text = file;
-		typeof(Form1).GetMethod("button1_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+		Click(form, "button1");
 		return Get<TextBox>(form, "textBox2").Text;
 	}
 
@@ -80,6 +85,39 @@ public class Form1Tests
 			Assert.Contains("ファイルが開けなかった", Start(form, ""));
 			Assert.Contains("チェックサムエラー", Start(form, "bad.hex"));
 			Assert.Equal(0x1234u, writer.Pic16[0]);
+		}
+	}
+
+	[Fact]
+	public void StartOpensAndKeepsATypedPort()
+	{
+		File.Delete("PICprogrammer.ini");
+		var form = new Form1();
+		using (new PicWriter(Port, "PIC16F88")) {
+			form.Show();
+			// 一覧に無いポートを打ち込む
+			Get<ComboBox>(form, "comboBox1").Text = Port;
+			Click(form, "button1");
+			Assert.Contains("ライタ接続良好", Get<TextBox>(form, "textBox2").Text);
+			form.Close();
+		}
+		Assert.Equal(Port, File.ReadAllLines("PICprogrammer.ini")[4]);
+	}
+
+	[Fact]
+	public void CancelledFileDialogKeepsTheFile()
+	{
+		using (var form = new Form1()) {
+			form.Show();
+			Get<TextBox>(form, "filename").Text = "pic16.hex";
+			var timer = new Timer { Interval = 200 };
+			timer.Tick += delegate {
+				timer.Stop();
+				Application.OpenForms.Cast<Form>().Last().DialogResult = DialogResult.Cancel;
+			};
+			timer.Start();
+			Click(form, "button2");
+			Assert.Equal("pic16.hex", Get<TextBox>(form, "filename").Text);
 		}
 	}
 

@@ -43,8 +43,8 @@ public partial class Form1 : Form
 
 	private void button2_Click(object sender, EventArgs e)
 	{
-		openFileDialog1.ShowDialog();
-		filename.Text = openFileDialog1.FileName;
+		if (openFileDialog1.ShowDialog() == DialogResult.OK)
+			filename.Text = openFileDialog1.FileName;
 	}
 
 	private void button1_Click(object sender, EventArgs e)
@@ -52,7 +52,7 @@ public partial class Form1 : Form
 		ctlenabled(false);
 		clrmsg();
 		if (!pic.IsOpen) {
-			pic.PortName = (string)comboBox1.SelectedItem;
+			pic.PortName = comboBox1.Text;
 			pic.BaudRate = 115200;
 			pic.DataBits = 8;
 			pic.Parity = Parity.None;
@@ -245,6 +245,7 @@ public partial class Form1 : Form
 	private uint pic16readdevid()
 	{
 		uint t;
+		pic.pic16enticsp();
 		pic.pic16loadconfig();
 		for (int i = 0; i < 6; i++)
 			pic.pic16incaddress();
@@ -397,7 +398,7 @@ public partial class Form1 : Form
 		ini[1] = this.Location.Y.ToString();
 		ini[2] = this.Size.Width.ToString();
 		ini[3] = this.Size.Height.ToString();
-		ini[4] = (string)comboBox1.SelectedItem;
+		ini[4] = comboBox1.Text;
 		ini[5] = filename.Text;
 		File.WriteAllLines(this.Text + ".ini", ini);
 	}
@@ -428,7 +429,7 @@ public partial class Form1 : Form
 				switch (i) {
 				case 4:
 					int nInd = comboBox1.FindString(ini[i]);
-					if (nInd == -1)
+					if (nInd == -1 && comboBox1.Items.Count != 0)
 						nInd = 0;
 					comboBox1.SelectedIndex = nInd;
 					break;

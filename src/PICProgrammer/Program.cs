@@ -52,21 +52,21 @@ namespace PICProgrammer
             var hex_reader = new HexFileReader();
             hex_reader.Open(file);
             var rom_data = new ushort[1024];
-            int low_byte, high_byte, address = 0;
+            int address, b, word = 0;
             ushort fuse_bits = 0;
-            while (hex_reader.ReadByte(out low_byte, out high_byte))
+            while (hex_reader.ReadByte(out address, out b))
             {
-                if ((low_byte % 2) == 0)
-                    address = high_byte;
+                if ((address % 2) == 0)
+                    word = b;
                 else
                 {
-                    address |= (high_byte << 8);
-                    low_byte /= 2;
-                    if (low_byte != 0x2007)
-                        rom_data[low_byte] = (ushort)address;
+                    word |= (b << 8);
+                    address /= 2;
+                    if (address != 0x2007)
+                        rom_data[address] = (ushort)word;
                     else
-                        fuse_bits = (ushort)address;
-                    address = 0;
+                        fuse_bits = (ushort)word;
+                    word = 0;
                 }
             }
             rom_data[1023] = hardware_config;
@@ -123,23 +123,23 @@ namespace PICProgrammer
             var hex_reader = new HexFileReader();
             hex_reader.Open(file);
             var rom_data = new ushort[4096];
-            int low_byte, high_byte, address = 0;
+            int address, b, word = 0;
             ushort fuse_lo = 0, fuse_hi = 0;
-            while (hex_reader.ReadByte(out low_byte, out high_byte))
+            while (hex_reader.ReadByte(out address, out b))
             {
-                if ((low_byte % 2) == 0)
-                    address = high_byte;
+                if ((address % 2) == 0)
+                    word = b;
                 else
                 {
-                    address |= (high_byte << 8);
-                    low_byte /= 2;
-                    if (low_byte == 0x2007)
-                        fuse_lo = (ushort)address;
-                    else if (low_byte == 0x2007 + 1)
-                        fuse_hi = (ushort)address;
+                    word |= (b << 8);
+                    address /= 2;
+                    if (address == 0x2007)
+                        fuse_lo = (ushort)word;
+                    else if (address == 0x2007 + 1)
+                        fuse_hi = (ushort)word;
                     else
-                        rom_data[low_byte] = (ushort)address;
-                    address = 0;
+                        rom_data[address] = (ushort)word;
+                    word = 0;
                 }
             }
             // calibration/hardware config
@@ -170,7 +170,7 @@ namespace PICProgrammer
             return true;
         }
 
-        static void TextPICProgrammer(SerialPort port)
+        static void TestPICProgrammer(SerialPort port)
         {
             bool erased;
 
@@ -189,20 +189,20 @@ namespace PICProgrammer
             var hex_reader = new HexFileReader();
             hex_reader.Open(@"C:\Users\Belledex\Documents\PICProjects\Testing12F629\BlinkLed.X\dist\default\production\BlinkLed.X.production.hex");
             var new_rom_data = new ushort[1024];
-            int low_byte, high_byte, address = 0;
-            while (hex_reader.ReadByte(out low_byte, out high_byte))
+            int address, b, word = 0;
+            while (hex_reader.ReadByte(out address, out b))
             {
-                if ((low_byte % 2) == 0)
-                    address = high_byte;
+                if ((address % 2) == 0)
+                    word = b;
                 else
                 {
-                    address |= (high_byte<<8);
-                    low_byte /= 2;
-                    if (low_byte != 0x2007)
-                        new_rom_data[low_byte] = (ushort)address;
+                    word |= (b<<8);
+                    address /= 2;
+                    if (address != 0x2007)
+                        new_rom_data[address] = (ushort)word;
                     else
-                        picProgrammer.WriteCalibration(new_rom_data[0x3FF], (PICKit.FuseBits)address);
-                    address = 0;
+                        picProgrammer.WriteCalibration(new_rom_data[0x3FF], (PICKit.FuseBits)word);
+                    word = 0;
                 }
             }
             picProgrammer.WriteROM(new_rom_data);
@@ -226,13 +226,13 @@ namespace PICProgrammer
             byte[] reserved;
             ushort[] fuse_config;
             picProgrammer.ReadConfiguration(out chip_id, out hardware_config, out reserved, out fuse_config);
-            picProgrammer.WriteCalibration((ushort)0x3420, (PICKit.FuseBits)((ushort)PICKit.FuseBits.OSC_INTOSC_GP4 |
-                                                                                        (ushort)PICKit.FuseBits.NOT_PWRTE |
-                                                                                        (ushort)PICKit.FuseBits.BODEN |
-                                                                                        (ushort)PICKit.FuseBits.NOT_CP |
-                                                                                        (ushort)PICKit.FuseBits.NOT_CPD |
-                                                                                        (ushort)PICKit.FuseBits.BG_1 |
-                                                                                        (ushort)PICKit.FuseBits.BG_2));
+            picProgrammer.WriteCalibration(0x3420, PICKit.FuseBits.OSC_INTOSC_GP4 |
+                                                   PICKit.FuseBits.NOT_PWRTE |
+                                                   PICKit.FuseBits.BODEN |
+                                                   PICKit.FuseBits.NOT_CP |
+                                                   PICKit.FuseBits.NOT_CPD |
+                                                   PICKit.FuseBits.BG_1 |
+                                                   PICKit.FuseBits.BG_2);
             picProgrammer.WriteConfiguration(reserved, fuse_config);
 
             picProgrammer.EraseChip();

@@ -78,13 +78,11 @@ namespace PICProgrammer
             switch (type)
             {
                 case 0x00:
-                    type = 0x00;
                     break;
                 case 0x01:
                     _expect_another_line = false;
                     break;
                 case 0x04:
-                    type = 0x04;
                     break;
                 default:
                     throw new Exception(_line_number + ": CCAAAATTX..XSS, TT unknown type " + type.ToString("X2"));

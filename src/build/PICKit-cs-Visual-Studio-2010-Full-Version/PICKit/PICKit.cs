@@ -101,24 +101,24 @@ namespace PICProgrammer
         [FlagsAttribute]
         public enum FuseBits
         {
-            OSC_LP = (int)0x00,
-            OSC_XT = (int)0x01,
-            OSC_HS = (int)0x02,
-            OSC_EC = (int)0x03,
-            OSC_INTOSC_GP4 = (int)0x04,
-            OSC_INTOSC_CLKOUT = (int)0x05,
-            OSC_RC_GP4 = (int)0x06,
-            OSC_RC_CLKOUT = (int)0x07,
-            WDTE = (int)0x08,
-            NOT_PWRTE = (int)0x10,
-            MCLRE = (int)0x20,
-            BODEN = (int)0x40,
-            NOT_CP = (int)0x80,
-            NOT_CPD = (int)0x100,
-            BG_0 = (int)0x000,
-            BG_1 = (int)0x1000,
-            BG_2 = (int)0x2000,
-            BG_3 = (int)0x3000,
+            OSC_LP = 0x00,
+            OSC_XT = 0x01,
+            OSC_HS = 0x02,
+            OSC_EC = 0x03,
+            OSC_INTOSC_GP4 = 0x04,
+            OSC_INTOSC_CLKOUT = 0x05,
+            OSC_RC_GP4 = 0x06,
+            OSC_RC_CLKOUT = 0x07,
+            WDTE = 0x08,
+            NOT_PWRTE = 0x10,
+            MCLRE = 0x20,
+            BODEN = 0x40,
+            NOT_CP = 0x80,
+            NOT_CPD = 0x100,
+            BG_0 = 0x000,
+            BG_1 = 0x1000,
+            BG_2 = 0x2000,
+            BG_3 = 0x3000,
         }
 
         public enum KitTypeEnum : byte
@@ -331,7 +331,7 @@ namespace PICProgrammer
 
             _rom_size_in_words = rom_size_in_words;
             _eeprom_size_bytes = eeprom_size_in_bytes;
-            _chip_blank_high_addr = (byte)0x3f;
+            _chip_blank_high_addr = 0x3f;
         }
 
         public void VppOn()
@@ -750,8 +750,6 @@ namespace PICProgrammer
 
             WritePort(buff);
 
-            int bytes = 0;
-
             char ack;
 
             calibration_erased = false;
@@ -780,8 +778,6 @@ namespace PICProgrammer
                 {
                     break;
                 }
-
-                ++bytes;
             }
 
             throw new Exception("Unexpected '" + ack + "'");

@@ -201,7 +201,7 @@ public partial class Form1 : Form
 				pic.pic16beginerase();
 				addmsg("+");
 			}
-			if ((uint)buff[i] != 0x3FFF) {
+			if (buff[i] != 0x3FFF) {
 				pic.pic16loadpgm(buff[i]);
 				pic.pic16beginprogrammingonly();
 				addmsg(".");
@@ -223,7 +223,7 @@ public partial class Form1 : Form
 				pic.pic16beginerase();
 				addmsg("+");
 			}
-			if ((uint)buff[i] == 0x3FFF)
+			if (buff[i] == 0x3FFF)
 				writecount++;
 			else
 				pic.pic16loadpgm(buff[i]);

@@ -98,7 +98,7 @@ public bool readhexfile32(string filename, UInt32[] buff )
 {
 int i, j;
 string[] ss;
-UInt32 addr = 0, and_last = 0, addr_last = 0;
+UInt32 addr = 0, addr_ext = 0, addr_last = 0;
 
 for(i=0; i!= buff.Length; i++)
  buff[i] = 0x00ffffff;
@@ -146,7 +146,7 @@ for(i=0; i!=ss.Length; i++)
 	addr_last = (UInt32)(chartobyte(ss[i].Substring(3,2))<<8);
 	addr_last += (UInt32)chartobyte(ss[i].Substring(5,2));
 
-	addr = (and_last + addr_last)/4;
+	addr = (addr_ext + addr_last)/4;
 
 	UInt32 dd;
 	switch(chartobyte(ss[i].Substring(7,2)))
@@ -165,8 +165,8 @@ for(i=0; i!=ss.Length; i++)
 	case 1:	//ファイル終了レコード
 		return(true);
 	case 4:	//拡張リニアアドレス
-		and_last = (UInt32)(chartobyte(ss[i].Substring(9,2))<<24);
-		and_last += (UInt32)(chartobyte(ss[i].Substring(11,2))<<16);
+		addr_ext = (UInt32)(chartobyte(ss[i].Substring(9,2))<<24);
+		addr_ext += (UInt32)(chartobyte(ss[i].Substring(11,2))<<16);
 	break;
 	case 2:	//セグメント
 	case 3:	//スタートレコード
@@ -432,7 +432,7 @@ byte[] got = new byte[2];
 	DiscardInBuffer();
 
  	//送信
-	putch( (byte)0x33 );
+	putch( 0x33 );
 	
 	readbyte( got, 2 );
 
@@ -452,7 +452,7 @@ public bool pic24regout( UInt32 offset, UInt32 size, UInt32[] buff)
 byte[] re = new byte[2 + 2 + 2];
 
  	//送信
-	putch( (byte)0x35 );		// REGOUT
+	putch( 0x35 );		// REGOUT
 
 	bool ret = readbyte( re, 2+2+2 );
 

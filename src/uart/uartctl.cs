@@ -43,10 +43,10 @@ public bool readbyte( byte[] buff, int size )
 	int gotbytes = 0;
 	while(true)
 	{
-		int rrr = Read(buff, gotbytes, size);
-		if(rrr == size)break;
-		size -= rrr;		
-		gotbytes += rrr;
+		int count = Read(buff, gotbytes, size);
+		if(count == size)break;
+		size -= count;		
+		gotbytes += count;
 	}
 	}catch
 	{
